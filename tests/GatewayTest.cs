@@ -76,6 +76,8 @@ namespace BLEGateway.Tests
 
         static Process StartDongle(string port, string dongleEnd)
         {
+            File.Delete(port);
+            File.Delete(dongleEnd);
             var dongle = Process.Start("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={dongleEnd}");
             while (!File.Exists(port) || !File.Exists(dongleEnd))
                 Thread.Sleep(50);
