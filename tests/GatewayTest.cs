@@ -23,8 +23,8 @@ namespace BLEGateway.Tests
                 Console.SetOut(TextWriter.Synchronized(output));
                 using var can = new UdpClient(new IPEndPoint(IPAddress.Loopback, 30001)) { Client = { ReceiveTimeout = 1000 } };
                 var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-                _ = Task.Run(() => main.Invoke(null, new object[] { new[] { "125", "10", "true" } }));
-                while (!output.ToString().Contains("Press any key"))
+                var run = Task.Run(() => main.Invoke(null, new object[] { new[] { "125", "10", "true" } }));
+                while (!output.ToString().Contains("Press any key") && !run.IsCompleted)
                     Thread.Sleep(50);
                 Assert.Contains("BLE-CAN gateway Connected ... from COM10 to CAN Node 125", output.ToString());
 
