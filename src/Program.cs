@@ -95,7 +95,7 @@ namespace BLEGateway
             Console.WriteLine("\n\n BLE-CAN gateway Connected ... from " + serialPortBLEGW.PortName + " to CAN Node " + LocalNode);
             // The timer reference lives only in Main, which blocks on ReadKey; once a key is
             // pressed, Main returns and the process ends.
-            var fTemperatureTimer = new System.Threading.Timer(
+            var timer = new System.Threading.Timer(
                 TimerCallback,
                 null, 0, 1000);
             Console.WriteLine("\n\nPress any key...");
